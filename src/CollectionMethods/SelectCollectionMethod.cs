@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Linq.Expressions;
+using com.galnotia.sw.core.net.http.StringToExpression.Design;
+
+namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
+{
+   [DebuggerDisplay("{ToFullString()}")]
+   public class  SelectCollectionMethod : CollectionMethod
+   {
+      private readonly List<string> properties;
+
+      public override string Anchor => "select";
+
+      internal  SelectCollectionMethod(
+         Expression queryableExpressionTree,
+         Type collectionType, string innerQuery)
+      {
+         if (collectionType == null) throw new ArgumentNullException(nameof(collectionType));
+         if (string.IsNullOrWhiteSpace(innerQuery)) throw new ArgumentNullException(nameof(innerQuery));
+         QueryableExpressionTree = queryableExpressionTree;
+         CollectionType = collectionType;
+         InnerQuery = innerQuery;
+         ParameterExpression = Expression.Parameter(collectionType, string.Empty);
+         properties = InnerQuery.Split(',').ToList();
+         for (var index = 0; index < properties.Count; index++)
+         {
+            properties[index] = properties[index].Trim();
+         }
+      }
+
+      internal SelectCollectionMethod(ParameterExpression parameterExpression, string innerQuery, Expression queryableExpressionTree, Type collectionType)
+      {
+         if (parameterExpression == null) throw new ArgumentNullException(nameof(parameterExpression));
+         if (string.IsNullOrWhiteSpace(innerQuery)) throw new ArgumentNullException(nameof(innerQuery));
+         QueryableExpressionTree = queryableExpressionTree;
+         CollectionType = collectionType;
+         ParameterExpression = parameterExpression;
+         InnerQuery = innerQuery;
+         properties = InnerQuery.Split(',').ToList();
+         for (var index = 0; index < properties.Count; index++)
+         {
+            properties[index] = properties[index].Trim();
+         }
+
+         CollectionType = ParameterExpression.Type;
+      }
+
+      internal override CollectionMethodResult Result => CollectionMethodResult.Collection;
+
+      public static Expression ProduceQueryableExpression(
+         Expression queryableExpressionTree,
+         Type collectionType, string innerQuery)
+      {
+         var sm = new SelectCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
+         return sm.ProduceQueryableExpression();
+      }
+
+      public override LambdaExpression ProduceEnumerableLambdaExpression()
+      {
+         throw new NotSupportedException();
+      }
+
+      public override Expression ProduceQueryableExpression()
+      {
+         var dynamicProperties = new List<DynamicProperty>();
+         var expression = new List<Expression>();
+         if (properties.Count > 1)
+         {
+            
+            foreach (var propertyName in properties)
+            {
+               if (propertyName.Contains(" as "))
+               {
+                  var properyInfoTemp = propertyName.Split(new[] {" as "}, StringSplitOptions.RemoveEmptyEntries);
+                  var memberExpression = ExtractMemberExpression(properyInfoTemp[0], ParameterExpression);
+                  expression.Add(memberExpression);
+                  dynamicProperties.Add(new DynamicProperty(properyInfoTemp[1], memberExpression.Type, false));
+               }
+               else
+               {
+                  var memberExpression = ExtractMemberExpression(propertyName, ParameterExpression);
+                  expression.Add(memberExpression);
+                  if (propertyName.Contains("."))
+                  {
+                     var nameToUSe = new string(propertyName.Reverse().TakeWhile(x => x != '.').Reverse().ToArray());
+                     dynamicProperties.Add(new DynamicProperty(nameToUSe, memberExpression.Type, false));
+                  }
+                  else
+                     dynamicProperties.Add(new DynamicProperty(propertyName, memberExpression.Type, false));
+               }
+            }
+
+            var dynamicClass = ClassFactory.Instance.GetDynamicClass(dynamicProperties);
+
+            var bindings = new MemberBinding[dynamicProperties.Count];
+            for (var index = 0; index < bindings.Length; index++)
+            {
+               bindings[index] = Expression.Bind(dynamicClass.GetProperty((dynamicProperties[index].Name)), expression[index]);
+            }
+
+            var memberInit = Expression.MemberInit(Expression.New(dynamicClass), bindings);
+            var lambdaExpr = Expression.Lambda(memberInit, ParameterExpression);
+
+            var result = Expression.Call(
+               typeof(Queryable), nameof(Queryable.Select), new[] { CollectionType, lambdaExpr.Body.Type },
+               QueryableExpressionTree, Expression.Quote(lambdaExpr));
+
+
+            return result;
+         }
+
+         var propertyTemp = properties[0];
+
+
+         if (propertyTemp.Contains(" as "))
+         {
+            var properyInfoTemp = propertyTemp.Split(new[] { " as " }, StringSplitOptions.RemoveEmptyEntries);
+            var memberExpression = ExtractMemberExpression(properyInfoTemp[0], ParameterExpression);
+            expression.Add(memberExpression);
+            dynamicProperties.Add(new DynamicProperty(properyInfoTemp[1], memberExpression.Type, false));
+            var dynamicClass = ClassFactory.Instance.GetDynamicClass(dynamicProperties);
+
+            var bindings = new MemberBinding[dynamicProperties.Count];
+            for (var index = 0; index < bindings.Length; index++)
+            {
+               bindings[index] = Expression.Bind(dynamicClass.GetProperty((dynamicProperties[index].Name)), expression[index]);
+            }
+
+            var memberInit = Expression.MemberInit(Expression.New(dynamicClass), bindings);
+            var lambdaExpr = Expression.Lambda(memberInit, ParameterExpression);
+
+            var result = Expression.Call(
+               typeof(Queryable), nameof(Queryable.Select), new[] { CollectionType, lambdaExpr.Body.Type  },
+               QueryableExpressionTree, Expression.Quote(lambdaExpr));
+
+
+            return result;
+         }
+
+         var memberExpressionX = ExtractMemberExpression(propertyTemp, ParameterExpression);
+
+         var lambdaExprX = Expression.Lambda(memberExpressionX, ParameterExpression);
+
+         var resultX = Expression.Call(
+            typeof(Queryable), nameof(Queryable.Select), new[] { CollectionType, lambdaExprX.Body.Type },
+            QueryableExpressionTree, Expression.Quote(lambdaExprX));
+
+         return resultX;
+      }
+
+      public override Expression ProduceQueryableExpressionUsing(Expression expression)
+      {
+         QueryableExpressionTree = expression;
+         ParameterExpression = Expression.Parameter(expression.Type.GetGenericArguments().Single(), string.Empty);
+         CollectionType = ParameterExpression.Type;
+         return ProduceQueryableExpression();
+      }
+
+      public override Expression ProduceQueryableExpressionUsingInstance(Expression expression)
+      {
+         throw new NotSupportedException();
+      }
+
+      private Expression ExtractMemberExpression(string memberName, Expression lastExpression)
+      {
+         if (memberName.ToLowerInvariant() == "$param" && lastExpression != null)
+         {
+            return lastExpression;
+         }
+
+         if (memberName.ToLowerInvariant().StartsWith("$param", StringComparison.InvariantCulture))
+         {
+            var restOfMemberName = new string(memberName.Skip("$param".Length + 1).ToArray());
+            return ExtractMemberExpression(restOfMemberName, lastExpression);
+         }
+
+         if (lastExpression == null) return ExtractMemberExpression(memberName, ParameterExpression);
+         if (!memberName.Contains(".") && !memberName.EndsWith("]", StringComparison.InvariantCulture) && !memberName.EndsWith("()", StringComparison.InvariantCulture)) return Expression.Property(lastExpression, memberName);
+         if (!memberName.Contains(".") && memberName.EndsWith("]", StringComparison.InvariantCulture))
+         {
+            var tempIndex = new string(memberName.Reverse().TakeWhile(x => x != '[').Skip(1).Reverse().ToArray());
+            var index = int.Parse(tempIndex);
+
+            var tempMemberName = new string(memberName.TakeWhile(x => x != '[').ToArray());
+            var memberExpreesion = Expression.Property(lastExpression, tempMemberName);
+
+            if (memberExpreesion.Type == typeof(string))
+            {
+               var mToCharArray = typeof(string).GetMethod("ToCharArray", Type.EmptyTypes);
+               var charArr = Expression.Call(memberExpreesion, mToCharArray);
+               return Expression.ArrayAccess(charArr, Expression.Constant(index));
+            }
+            else
+            {
+               var mToArray = memberExpreesion.Type.GetMethod("ToArray", Type.EmptyTypes);
+               var imageArr = Expression.Call(memberExpreesion, mToArray);
+               return Expression.ArrayAccess(imageArr, Expression.Constant(index));
+            }
+         }
+
+         if (memberName.EndsWith("()", StringComparison.InvariantCulture))
+         {
+            var tempMemberName = new string(memberName.TakeWhile(x => x != '(').ToArray());
+
+            var mAsQueryable = lastExpression.Type.GetMethod(tempMemberName, Type.EmptyTypes);
+            if (mAsQueryable != null) return Expression.Call(lastExpression, mAsQueryable);
+
+            var mFirstOrDefault = typeof(Queryable).GetMethods().FirstOrDefault(x =>  x.Name == tempMemberName).MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
+
+            return Expression.Call(null, mFirstOrDefault, lastExpression);
+         }
+
+
+         var memberNameInner = new string(memberName.TakeWhile(x => x != '.').ToArray());
+         var memberNameInnerRest = new string(memberName.Skip(1 + memberNameInner.Length).ToArray());
+         if (!memberNameInner.EndsWith("]", StringComparison.InvariantCulture)) return ExtractMemberExpression(memberNameInnerRest, Expression.Property(lastExpression, memberNameInner));
+
+         var tempIndexInner = new string(memberNameInner.Reverse().TakeWhile(x => x != '[').Skip(1).Reverse().ToArray());
+         var indexInner = int.Parse(tempIndexInner);
+
+         var tempMemberNameInner = new string(memberName.TakeWhile(x => x != '[').ToArray());
+         var memberExpreesionInner = Expression.Property(lastExpression, tempMemberNameInner);
+
+         if (memberExpreesionInner.Type == typeof(string))
+         {
+            var mToCharArray = typeof(string).GetMethod("ToCharArray", Type.EmptyTypes);
+            var charArr = Expression.Call(memberExpreesionInner, mToCharArray);
+            return ExtractMemberExpression(memberNameInnerRest, Expression.ArrayAccess(charArr, Expression.Constant(indexInner)));
+         }
+
+         var mToArrayInner = memberExpreesionInner.Type.GetMethod("ToArray", Type.EmptyTypes);
+         var imageArrInner = Expression.Call(memberExpreesionInner, mToArrayInner);
+         return ExtractMemberExpression(memberNameInnerRest, Expression.ArrayAccess(imageArrInner, Expression.Constant(indexInner)));
+      }
+   }
+}
