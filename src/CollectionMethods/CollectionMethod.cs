@@ -8,10 +8,14 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
     /// Base for "$name[inner]" query fragments that turn into LINQ calls over a collection.
     /// ToFullString rebuilds the fragment text.
     /// </summary>
-    public abstract class CollectionMethod
+    public abstract partial class CollectionMethod
     {
             public const char AnchorChar = '$';
 
+            /// <summary>
+            /// Gets the anchor representing the collection method.
+            /// </summary>
+            /// <value>The anchor.</value>
             public abstract string Anchor { get; }
 
             public virtual string AnchorPrefix
@@ -49,12 +53,28 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 
             internal ObjectMethod InnerObjectMethod { get; set; }
 
+            /// <summary>
+            /// Produces a queryable expression ready to be compiled.
+            /// </summary>
             public abstract Expression ProduceQueryableExpression();
 
+            /// <summary>
+            /// Produces a lambda expression representing this method.
+            /// </summary>
+            /// <returns>A lambda expression that is ready to be compiled.</returns>
+            /// <remarks>Used only if it is the first method on an object expression tree.</remarks>
             public abstract LambdaExpression ProduceEnumerableLambdaExpression();
 
+            /// <summary>
+            /// Produces a queryable expression ready ti be compiled.
+            /// </summary>
+            /// <param name="expression">The queryable expression tree to continue.</param>
             public abstract Expression ProduceQueryableExpressionUsingInstance(Expression expression);
 
+            /// <summary>
+            /// Produces a queryable expression ready ti be compiled.
+            /// </summary>
+            /// <param name="expression">The queryable expression tree to continue.</param>
             public abstract Expression ProduceQueryableExpressionUsing(Expression expression);
 
             public virtual string ToFullString()

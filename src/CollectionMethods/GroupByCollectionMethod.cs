@@ -169,6 +169,16 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             return ProduceQueryableExpression();
         }
 
+        public override LambdaExpression ProduceEnumerableLambdaExpression()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override Expression ProduceQueryableExpressionUsingInstance(Expression expression)
+        {
+            throw new NotSupportedException();
+        }
+
         private Expression ExtractMemberExpression(string memberName, Expression lastExpression)
         {
             // A "$param" path segment means the current expression itself; "$param.X" continues

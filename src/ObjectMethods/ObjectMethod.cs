@@ -63,7 +63,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             return (string.Format("({0}{1}{2}{3}{4}{5}{6})", AnchorPrefix, Anchor, OpenMethodDelimiter, MemberName, MembersDelimiter, MemberValue, CloseMethodDelimiter));
         }
 
-        protected Type ExtractMemberReturnType(string memberName, Type lastIterationType)
+        protected Type ExtractMemberReturnType(string memberName, Type lastIterationType = null)
         {
             if (lastIterationType == null)
                 return ExtractMemberReturnType(memberName, DeclaringType);
@@ -98,7 +98,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             }
         }
 
-        protected Expression ExtractMemberExpression(string memberName, Expression lastExpression)
+        protected Expression ExtractMemberExpression(string memberName, Expression lastExpression = null)
         {
             if (lastExpression == null)
                 return ExtractMemberExpression(memberName, ParameterExpression);

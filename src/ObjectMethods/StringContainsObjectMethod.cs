@@ -76,7 +76,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
 
         public override Expression Produce()
         {
-            var expression = ExtractMemberExpression(MemberName, declaringType: null);
+            var expression = ExtractMemberExpression(MemberName, lastExpression: null);
             var eval = Expression.Constant(MemberValue, MemberType);
             var methodInfo = Expression.Call(
                 expression,
@@ -89,7 +89,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
 
         public override LambdaExpression ProduceLambda()
         {
-            var expression = ExtractMemberExpression(MemberName, declaringType: null);
+            var expression = ExtractMemberExpression(MemberName, lastExpression: null);
             var eval = Expression.Constant(MemberValue, MemberType);
             var methodInfo = Expression.Call(
                 expression,
