@@ -201,7 +201,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             }
          }
 
-         if (memberName.EndsWith("()", StringComparison.InvariantCulture))
+         if (!memberName.Contains(".") && memberName.EndsWith("()", StringComparison.InvariantCulture))
          {
             var tempMemberName = new string(memberName.TakeWhile(x => x != '(').ToArray());
 
@@ -209,8 +209,10 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             if (mAsQueryable != null) return Expression.Call(lastExpression, mAsQueryable);
 
             var mFirstOrDefault = typeof(Queryable).GetMethods().FirstOrDefault(x =>  x.Name == tempMemberName).MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
+            var mAsEnumerable = typeof(Enumerable).GetMethods().FirstOrDefault(x => x.Name == "AsEnumerable").MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
+            var mAsQueryableOf = typeof(Queryable).GetMethods().FirstOrDefault(x => x.Name == "AsQueryable").MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
 
-            return Expression.Call(null, mFirstOrDefault, lastExpression);
+            return Expression.Call(null, mFirstOrDefault, Expression.Call(null, mAsQueryableOf, Expression.Call(null, mAsEnumerable, lastExpression)));
          }
 
 

@@ -104,10 +104,10 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                 {
                     case CollectionMethodResult.Collection:
                         {
-                            if (queryableStack.Count > 0)
+                            if (expressionStack.Count > 0)
                             {
-                                var lastQueryable = queryableStack.Pop();
-                                expressionStack.Push(func.ProduceQueryableExpressionUsing(lastQueryable.Expression));
+                                var lastExpression = expressionStack.Pop();
+                                expressionStack.Push(func.ProduceQueryableExpressionUsing(lastExpression));
                             }
                             else
                             {
@@ -118,10 +118,10 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                         break;
                     case CollectionMethodResult.Object:
                         {
-                            if (queryableStack.Count > 0)
+                            if (expressionStack.Count > 0)
                             {
-                                var lastQueryable = queryableStack.Pop();
-                                expressionStack.Push(func.ProduceQueryableExpressionUsing(lastQueryable.Expression));
+                                var lastExpression = expressionStack.Pop();
+                                expressionStack.Push(func.ProduceQueryableExpressionUsing(lastExpression));
 
                             }
                             else

@@ -130,8 +130,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
             {
                 var value = 0;
 
-                // Characters other than '#', '&', '|', '(', ')' and ' ' are not consumed here, so
-                // such a character at this level makes the loop spin forever.
+                // Any character other than '#', '&', '|', '(', ')' and ' ' at this level throws
+                // ArgumentException.
                 while ((value = stringReader.Peek()) > -1)
                 {
                     var character = (char)value;
@@ -150,6 +150,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                             break;
                         }
                         ExtractSingleObjectMethod(sb.ToString(), stringReader);
+                        continue;
                     }
 
                     // Reads every '&' and '|' in a row, so "&&&" becomes one token, which is not
@@ -210,6 +211,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                     {
                         stringReader.Read();
                     }
+                    else throw new ArgumentException();
                 }
 
                 // Any '(' left unclosed is still on the stack here and fails the cast to

@@ -130,9 +130,9 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             {
                 //fallback mode
                 var expressionEvaluator = new SimpleExpressionEvaluator.ExpressionEvaluator();
-                // Any other type is evaluated as an arithmetic expression and converted; types
-                // that are not IConvertible, such as int?, fail in Convert.ChangeType.
-                MemberValue = Convert.ChangeType(expressionEvaluator.Evaluate(memberValueQuery), MemberType, CultureInfo.InvariantCulture);
+                // Any other type is evaluated as an arithmetic expression and converted; a
+                // nullable type such as int? is converted to its underlying type.
+                MemberValue = Convert.ChangeType(expressionEvaluator.Evaluate(memberValueQuery), Nullable.GetUnderlyingType(MemberType) ?? MemberType, CultureInfo.InvariantCulture);
             }
         }
 

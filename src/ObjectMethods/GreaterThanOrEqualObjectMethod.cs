@@ -118,7 +118,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 var expressionEvaluator = new SimpleExpressionEvaluator.ExpressionEvaluator();
                 // Any other type is evaluated as an arithmetic expression; the result must be
                 // convertible by Convert.ChangeType.
-                MemberValue = Convert.ChangeType(expressionEvaluator.Evaluate(memberValueQuery), MemberType, CultureInfo.InvariantCulture);
+                MemberValue = Convert.ChangeType(expressionEvaluator.Evaluate(memberValueQuery), Nullable.GetUnderlyingType(MemberType) ?? MemberType, CultureInfo.InvariantCulture);
             }
         }
 

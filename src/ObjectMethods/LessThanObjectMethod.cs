@@ -117,7 +117,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 // Types with no branch above go through the evaluator, and ChangeType then
                 // converts the result, throwing if it cannot be converted to MemberType.
                 var evaluator = new ExpressionEvaluator();
-                MemberValue = Convert.ChangeType(evaluator.Evaluate(val), MemberType, CultureInfo.InvariantCulture);
+                MemberValue = Convert.ChangeType(evaluator.Evaluate(val), Nullable.GetUnderlyingType(MemberType) ?? MemberType, CultureInfo.InvariantCulture);
             }
         }
 

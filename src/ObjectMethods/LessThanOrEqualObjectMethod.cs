@@ -112,7 +112,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 // Any type not matched above is evaluated as an expression and converted to
                 // MemberType; a failed conversion throws here.
                 var evaluator = new ExpressionEvaluator();
-                MemberValue = Convert.ChangeType(evaluator.Evaluate(val), MemberType, CultureInfo.InvariantCulture);
+                MemberValue = Convert.ChangeType(evaluator.Evaluate(val), Nullable.GetUnderlyingType(MemberType) ?? MemberType, CultureInfo.InvariantCulture);
             }
         }
 

@@ -120,7 +120,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 var evaluator = new ExpressionEvaluator();
                 // Types with no branch above are evaluated as an expression and then converted to
                 // MemberType with the invariant culture.
-                MemberValue = Convert.ChangeType(evaluator.Evaluate(val), MemberType, CultureInfo.InvariantCulture);
+                MemberValue = Convert.ChangeType(evaluator.Evaluate(val), Nullable.GetUnderlyingType(MemberType) ?? MemberType, CultureInfo.InvariantCulture);
             }
         }
 

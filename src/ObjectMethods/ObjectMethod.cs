@@ -68,7 +68,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             if (lastIterationType == null)
                 return ExtractMemberReturnType(memberName, DeclaringType);
             else if (!memberName.Contains(".") && memberName.EndsWith("{}"))
-                return lastIterationType.GetMethod(memberName.Substring(0, memberName.Length - 2), Type.EmptyTypes).ReturnType;
+                return (lastIterationType.GetMethod(memberName.Substring(0, memberName.Length - 2), Type.EmptyTypes) ?? typeof(Queryable).GetMethods().FirstOrDefault(x => x.Name == memberName.Substring(0, memberName.Length - 2)).MakeGenericMethod(lastIterationType.GetGenericArguments()[0])).ReturnType;
             else if (!memberName.Contains(".") && !memberName.EndsWith("]", StringComparison.InvariantCulture))
                 return lastIterationType.GetProperty(memberName).PropertyType;
             else if (!memberName.Contains(".") && memberName.EndsWith("]", StringComparison.InvariantCulture))
