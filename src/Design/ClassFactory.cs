@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
-using System.Threading;
 
 namespace com.galnotia.sw.core.net.http.StringToExpression.Design
 {
@@ -43,7 +42,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
 
         Type CreateDynamicClass(DynamicProperty[] properties)
         {
-            var name = "DynamicClass" + Interlocked.Increment(ref classCount);
+            var name = "DynamicClass" + ++classCount;
             var typeBuilder = module.DefineType(name, TypeAttributes.Class | TypeAttributes.Public, typeof(DynamicClass));
             typeBuilder.DefineDefaultConstructor(MethodAttributes.Public);
 
