@@ -215,15 +215,16 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                     return Expression.ArrayAccess(tempExpression, Expression.Constant(index));
                 }
 
-                // Other members are indexed through an instance method named ToArray with no
-                // parameters; if the type has none, the lookup gives null and the call fails.
+                // An array is indexed as it is; other members through an instance method named
+                // ToArray with no parameters, or else through Enumerable.ToArray.
                 var method = memberExp.Type.GetMethod("ToArray", new Type[] { });
-                var methodExpression = Expression.Call(memberExp, method);
+                Expression methodExpression = memberExp.Type.IsArray ? memberExp : method != null ? Expression.Call(memberExp, method) : Expression.Call(typeof(Enumerable), "ToArray", memberExp.Type.GetGenericArguments(), memberExp);
                 return Expression.ArrayAccess(methodExpression, Expression.Constant(index));
             }
 
-            // "Name()" first tries a parameterless instance method, then the first Queryable
-            // method with that name, applied to the value after AsEnumerable and AsQueryable.
+            // "Name()" first tries a parameterless instance method, then the Queryable method
+            // with that name that takes the source alone, applied to the value after AsEnumerable
+            // and AsQueryable.
             if (!memberName.Contains(".") && memberName.EndsWith("()", StringComparison.InvariantCulture))
             {
                 var tempMemberName = new string(memberName.TakeWhile(x => x != '(').ToArray());
@@ -231,9 +232,9 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 
                 if (possibleMethod != null) return Expression.Call(lastExpression, possibleMethod);
 
-                // Uses the value's first generic argument as the element type; FirstOrDefault
-                // picks the first overload with that name, whatever its parameters.
-                var queryableMethodInfo = typeof(System.Linq.Queryable).GetMethods().FirstOrDefault(x => x.Name == tempMemberName).MakeGenericMethod(new System.Type[] { lastExpression.Type.GetGenericArguments()[0] });
+                // Uses the value's first generic argument as the element type; of the overloads
+                // with that name, the one whose only parameter is IQueryable of that type is taken.
+                var queryableMethodInfo = typeof(System.Linq.Queryable).GetMethods().Where(x => x.Name == tempMemberName && x.GetParameters().Length == 1).Select(x => x.IsGenericMethodDefinition ? x.MakeGenericMethod(new System.Type[] { lastExpression.Type.GetGenericArguments()[0] }) : x).FirstOrDefault(x => x.GetParameters()[0].ParameterType == typeof(IQueryable<>).MakeGenericType(lastExpression.Type.GetGenericArguments()[0]));
                 var enumarableMethodInfo = typeof(System.Linq.Enumerable).GetMethods().FirstOrDefault(x => x.Name == "AsEnumerable").MakeGenericMethod(new System.Type[] { lastExpression.Type.GetGenericArguments()[0] });
                 var asQueryableMethodInfo = typeof(System.Linq.Queryable).GetMethods().FirstOrDefault(x => x.Name == "AsQueryable").MakeGenericMethod(new System.Type[] { lastExpression.Type.GetGenericArguments()[0] });
 
@@ -262,7 +263,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                 }
 
                 var method = memberExp.Type.GetMethod("ToArray", new Type[] { });
-                var methodExpression = Expression.Call(memberExp, method);
+                Expression methodExpression = memberExp.Type.IsArray ? memberExp : method != null ? Expression.Call(memberExp, method) : Expression.Call(typeof(Enumerable), "ToArray", memberExp.Type.GetGenericArguments(), memberExp);
                 return ExtractMemberExpression(second, Expression.ArrayAccess(methodExpression, Expression.Constant(index)));
             }
         }

@@ -196,7 +196,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             else
             {
                var mToArray = memberExpreesion.Type.GetMethod("ToArray", Type.EmptyTypes);
-               var imageArr = Expression.Call(memberExpreesion, mToArray);
+               Expression imageArr = memberExpreesion.Type.IsArray ? memberExpreesion : mToArray != null ? Expression.Call(memberExpreesion, mToArray) : Expression.Call(typeof(Enumerable), "ToArray", memberExpreesion.Type.GetGenericArguments(), memberExpreesion);
                return Expression.ArrayAccess(imageArr, Expression.Constant(index));
             }
          }
@@ -208,7 +208,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             var mAsQueryable = lastExpression.Type.GetMethod(tempMemberName, Type.EmptyTypes);
             if (mAsQueryable != null) return Expression.Call(lastExpression, mAsQueryable);
 
-            var mFirstOrDefault = typeof(Queryable).GetMethods().FirstOrDefault(x =>  x.Name == tempMemberName).MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
+            var mFirstOrDefault = typeof(Queryable).GetMethods().Where(x =>  x.Name == tempMemberName && x.GetParameters().Length == 1).Select(x => x.IsGenericMethodDefinition ? x.MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]) : x).FirstOrDefault(x => x.GetParameters()[0].ParameterType == typeof(IQueryable<>).MakeGenericType(lastExpression.Type.GetGenericArguments()[0]));
             var mAsEnumerable = typeof(Enumerable).GetMethods().FirstOrDefault(x => x.Name == "AsEnumerable").MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
             var mAsQueryableOf = typeof(Queryable).GetMethods().FirstOrDefault(x => x.Name == "AsQueryable").MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
 
@@ -234,7 +234,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
          }
 
          var mToArrayInner = memberExpreesionInner.Type.GetMethod("ToArray", Type.EmptyTypes);
-         var imageArrInner = Expression.Call(memberExpreesionInner, mToArrayInner);
+         Expression imageArrInner = memberExpreesionInner.Type.IsArray ? memberExpreesionInner : mToArrayInner != null ? Expression.Call(memberExpreesionInner, mToArrayInner) : Expression.Call(typeof(Enumerable), "ToArray", memberExpreesionInner.Type.GetGenericArguments(), memberExpreesionInner);
          return ExtractMemberExpression(memberNameInnerRest, Expression.ArrayAccess(imageArrInner, Expression.Constant(indexInner)));
       }
    }

@@ -68,7 +68,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             if (lastIterationType == null)
                 return ExtractMemberReturnType(memberName, DeclaringType);
             else if (!memberName.Contains(".") && memberName.EndsWith("{}"))
-                return (lastIterationType.GetMethod(memberName.Substring(0, memberName.Length - 2), Type.EmptyTypes) ?? typeof(Queryable).GetMethods().FirstOrDefault(x => x.Name == memberName.Substring(0, memberName.Length - 2)).MakeGenericMethod(lastIterationType.GetGenericArguments()[0])).ReturnType;
+                return (lastIterationType.GetMethod(memberName.Substring(0, memberName.Length - 2), Type.EmptyTypes) ?? typeof(Queryable).GetMethods().Where(x => x.Name == memberName.Substring(0, memberName.Length - 2) && x.GetParameters().Length == 1).Select(x => x.IsGenericMethodDefinition ? x.MakeGenericMethod(lastIterationType.GetGenericArguments()[0]) : x).FirstOrDefault(x => x.GetParameters()[0].ParameterType == typeof(IQueryable<>).MakeGenericType(lastIterationType.GetGenericArguments()[0]))).ReturnType;
             else if (!memberName.Contains(".") && !memberName.EndsWith("]", StringComparison.InvariantCulture))
                 return lastIterationType.GetProperty(memberName).PropertyType;
             else if (!memberName.Contains(".") && memberName.EndsWith("]", StringComparison.InvariantCulture))
@@ -78,7 +78,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 if (tempIterationType == typeof(string))
                     return typeof(char);
 
-                return tempIterationType.GetGenericArguments()[0];
+                return tempIterationType.GetElementType() ?? tempIterationType.GetGenericArguments()[0];
             }
             else
             {
@@ -92,7 +92,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                     var arrayIdx = int.Parse(idx);
                     var prop = string.Concat(memberName.TakeWhile(x => x != '['));
                     var info = lastIterationType.GetProperty(prop);
-                    return ExtractMemberReturnType(propertyTail, info.PropertyType.GetGenericArguments()[0]);
+                    return ExtractMemberReturnType(propertyTail, info.PropertyType.GetElementType() ?? info.PropertyType.GetGenericArguments()[0]);
                 }
 
             }
@@ -106,7 +106,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 return Expression.Property(lastExpression, memberName);
             else if (!memberName.Contains(".") && memberName.EndsWith("]", StringComparison.InvariantCulture))
             {
-                var index = string.Concat(memberName.Reverse().TakeWhile(x => x != '[').Skip(1));
+                var index = string.Concat(memberName.Reverse().TakeWhile(x => x != '[').Skip(1).Reverse());
                 var arrayIndex = int.Parse(index);
                 var tempMemberName = string.Concat(memberName.TakeWhile(x => x != '['));
                 var prop = Expression.Property(lastExpression, tempMemberName);
@@ -119,7 +119,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 else
                 {
                     MethodInfo toArray = prop.Type.GetMethod("ToArray", Type.EmptyTypes);
-                    MethodCallExpression cte = Expression.Call(prop, toArray);
+                    Expression cte = prop.Type.IsArray ? prop : toArray != null ? Expression.Call(prop, toArray) : Expression.Call(typeof(Enumerable), "ToArray", prop.Type.GetGenericArguments(), prop);
                     return Expression.ArrayAccess(cte, Expression.Constant(arrayIndex));
                 }
             }
@@ -132,7 +132,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 if (methodExists != null)
                     return Expression.Call(lastExpression, methodExists);
 
-                var methodLinq = typeof(Queryable).GetMethods().FirstOrDefault(x => x.Name == tempMemberName).MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
+                var methodLinq = typeof(Queryable).GetMethods().Where(x => x.Name == tempMemberName && x.GetParameters().Length == 1).Select(x => x.IsGenericMethodDefinition ? x.MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]) : x).FirstOrDefault(x => x.GetParameters()[0].ParameterType == typeof(IQueryable<>).MakeGenericType(lastExpression.Type.GetGenericArguments()[0]));
 
                 var asEnumerableInfo = typeof(Enumerable).GetMethods().FirstOrDefault(x => x.Name == "AsEnumerable").MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
                 var asQueryableInfo = typeof(Queryable).GetMethods().FirstOrDefault(x => x.Name == "AsQueryable").MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
@@ -151,7 +151,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 else
                 {
 
-                    var index = string.Concat(firstPart.Reverse().TakeWhile(x => x != '[').Skip(1));
+                    var index = string.Concat(firstPart.Reverse().TakeWhile(x => x != '[').Skip(1).Reverse());
                     var arrayIndex = int.Parse(index);
                     var tempMemberName = string.Concat(firstPart.TakeWhile(x => x != '['));
                     var prop = Expression.Property(lastExpression, tempMemberName);
@@ -164,7 +164,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                     else
                     {
                         MethodInfo toArray = prop.Type.GetMethod("ToArray", Type.EmptyTypes);
-                        MethodCallExpression cte = Expression.Call(prop, toArray);
+                        Expression cte = prop.Type.IsArray ? prop : toArray != null ? Expression.Call(prop, toArray) : Expression.Call(typeof(Enumerable), "ToArray", prop.Type.GetGenericArguments(), prop);
                         return ExtractMemberExpression(tail, Expression.ArrayAccess(cte, Expression.Constant(arrayIndex)));
                     }
                 }

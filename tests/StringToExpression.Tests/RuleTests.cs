@@ -26,6 +26,13 @@ namespace StringToExpression.Tests
         public bool Flag { get; set; }
         public DateTime? MaybeWhen { get; set; }
         public decimal? MaybePrice { get; set; }
+        public int[] Numbers { get; set; }
+        public IEnumerable<int> Seq => Numbers;
+
+        public override string ToString()
+        {
+            return "Item" + Id;
+        }
     }
 
     /// <summary>
@@ -73,13 +80,33 @@ namespace StringToExpression.Tests
         [InlineData("#eq(MaybePrice,2.5)")]
         public void Values_are_read_as_the_member_type(string query)
         {
-            var items = new List<Item>
-            {
-                new Item { Id = 1, Level = Level.Low, Key = new Guid("00000000-0000-0000-0000-000000000001"), When = new DateTime(2020, 1, 1), Span = TimeSpan.FromSeconds(1), Letter = 'a', Price = 1.5m, Ratio = 1.5, Flag = false, MaybeWhen = new DateTime(2020, 1, 1), MaybePrice = 1.5m },
-                new Item { Id = 2, Level = Level.High, Key = new Guid("00000000-0000-0000-0000-000000000002"), When = new DateTime(2020, 1, 2), Span = TimeSpan.FromSeconds(2), Letter = 'b', Price = 2.5m, Ratio = 2.5, Flag = true, MaybeWhen = new DateTime(2020, 1, 2), MaybePrice = 2.5m },
-            }.AsQueryable();
+            Assert.Equal(2, Items().Where(query).Single().Id);
+        }
 
-            Assert.Equal(2, items.Where(query).Single().Id);
+        [Theory]
+        [InlineData("#eq(Numbers[12],14)")]
+        [InlineData("#eq(Numbers[12].ToString{},14)")]
+        [InlineData("#eq(Seq[0],2)")]
+        [InlineData("#gt(Seq.Sum{},100)")]
+        public void Where_reads_arrays_sequences_and_their_methods(string query)
+        {
+            Assert.Equal(2, Items().Where(query).Single().Id);
+        }
+
+        [Fact]
+        public void Select_and_GroupBy_read_arrays_sequences_and_their_methods()
+        {
+            Assert.Equal("{F=1, T=13, S=91}, {F=2, T=14, S=104}", People.Render(Items().Select("Seq[0] as F, Numbers[12].ToString() as T, Seq.Sum() as S")));
+            Assert.Equal("{Sum()=91, Seq[0]=1, ToString()=13}:[Item1], {Sum()=104, Seq[0]=2, ToString()=14}:[Item2]", People.Render(Items().GroupBy("Seq.Sum(), Seq[0], Numbers[12].ToString()")));
+        }
+
+        static IQueryable<Item> Items()
+        {
+            return new List<Item>
+            {
+                new Item { Id = 1, Level = Level.Low, Key = new Guid("00000000-0000-0000-0000-000000000001"), When = new DateTime(2020, 1, 1), Span = TimeSpan.FromSeconds(1), Letter = 'a', Price = 1.5m, Ratio = 1.5, Flag = false, MaybeWhen = new DateTime(2020, 1, 1), MaybePrice = 1.5m, Numbers = Enumerable.Range(1, 13).ToArray() },
+                new Item { Id = 2, Level = Level.High, Key = new Guid("00000000-0000-0000-0000-000000000002"), When = new DateTime(2020, 1, 2), Span = TimeSpan.FromSeconds(2), Letter = 'b', Price = 2.5m, Ratio = 2.5, Flag = true, MaybeWhen = new DateTime(2020, 1, 2), MaybePrice = 2.5m, Numbers = Enumerable.Range(2, 13).ToArray() },
+            }.AsQueryable();
         }
 
         [Theory]
