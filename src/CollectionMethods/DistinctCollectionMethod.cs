@@ -127,7 +127,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 
         /// <summary>
         /// Enumerable.Distinct for the no-key case. The keyed case builds the same GroupBy and
-        /// Select shape with unquoted lambdas.
+        /// Select shape from Enumerable, with unquoted lambdas.
         /// </summary>
         public override Expression ProduceQueryableExpressionUsingInstance(Expression expression)
         {
@@ -139,13 +139,13 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                 var selectParam = Expression.Parameter(CollectionType, "g");
                 var selectExp = ExtractMemberExpression(InnerQuery, null, selectParam);
                 var selectLamb = Expression.Lambda(selectExp, selectParam);
-                var expGroupBy = Expression.Call(typeof(Queryable), "GroupBy", new[] { CollectionType, selectExp.Type }, expression, selectLamb);
+                var expGroupBy = Expression.Call(typeof(Enumerable), "GroupBy", new[] { CollectionType, selectExp.Type }, expression, selectLamb);
                 var expGroupByParam = Expression.Parameter(expGroupBy.Type.GetGenericArguments().Single(), "s");
                 // FirstOrDefault is used on each group, which always holds at least one element.
                 var expGroupBy2 = Expression.Call(typeof(Enumerable), "FirstOrDefault", new[] { CollectionType }, expGroupByParam);
                 var expGroupByLambda = Expression.Lambda(expGroupBy2, expGroupByParam);
 
-                var expSelect = Expression.Call(typeof(Queryable), "Select", new[] { expGroupByParam.Type, CollectionType }, expGroupBy, expGroupByLambda);
+                var expSelect = Expression.Call(typeof(Enumerable), "Select", new[] { expGroupByParam.Type, CollectionType }, expGroupBy, expGroupByLambda);
                 return expSelect;
             }
 

@@ -194,13 +194,13 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                 var lambda = InnerObjectMethod.ProduceLambda();
                 // Passes the lambda without Quote, unlike the other methods, because this result
                 // is nested inside an outer lambda body.
-                return Expression.Call( typeof( Queryable ), "Where", new[] { CollectionType }, expression, lambda );
+                return Expression.Call( typeof( Enumerable ), "Where", new[] { CollectionType }, expression, lambda );
             }
             else
             {
                 var where = new ObjectMethodEvaluator( ParameterExpression, InnerQuery );
                 var lambda = where.ProduceLambda();
-                return Expression.Call( typeof( Queryable ), "Where", new[] { CollectionType }, expression, lambda );
+                return Expression.Call( typeof( Enumerable ), "Where", new[] { CollectionType }, expression, lambda );
             }
         }
     }
