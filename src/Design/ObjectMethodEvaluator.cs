@@ -218,8 +218,9 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                 // BitwiseOperation in EvaluateWhile.
                 EvaluateWhile(() => operatorStack.Count > 0);
 
-                // An empty expression stack throws InvalidOperationException; with terms but no
-                // operators only the last term is returned.
+                // An empty expression stack throws InvalidOperationException; terms with no
+                // operator between them throw ArgumentException.
+                if (expressionStack.Count > 1) throw new ArgumentException();
                 return expressionStack.Pop();
             }
         }

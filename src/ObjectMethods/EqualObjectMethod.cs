@@ -30,8 +30,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
         {
             DeclaringType = declaringType;
             DeclaringQueryParameter = declaringQueryParameter;
-            // Drops the first four characters, meaning "eq" plus its delimiters; for "eq(Age,30)"
-            // this leaves "Age,30)". A query shorter than four characters throws.
+            // Drops the first four characters, meaning "#eq("; for "#eq(Age,30)" this leaves
+            // "Age,30)". A query shorter than four characters throws.
             query = query.Substring(4, query.Length - 4);
 
             // The member name is everything up to the first members delimiter, so a member name

@@ -17,6 +17,7 @@ namespace StringToExpression.Tests
         [InlineData("#eq(Name,Ann) && #gt(Age,26) || #eq(Name,Cid)", "Ann1, Cid3")]
         [InlineData("#gt(Orders.Count{},1)", "Bob2")]
         [InlineData("#eq(Parent,2)", "Ann1")]
+        [InlineData("#gt(Parent,1) && #gte(Parent,2) && #lt(Parent,3) && #lte(Parent,2) && #neq(Parent,3)", "Ann1")]
         public void Where_filters(string query, string expected)
         {
             Assert.Equal(expected, People.Render(People.Source().Where(query)));
