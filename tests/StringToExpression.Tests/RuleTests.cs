@@ -78,17 +78,11 @@ namespace StringToExpression.Tests
         [InlineData("#eq(Flag,true)")]
         [InlineData("#eq(MaybeWhen,2020-01-02)")]
         [InlineData("#eq(MaybePrice,2.5)")]
-        public void Values_are_read_as_the_member_type(string query)
-        {
-            Assert.Equal(2, Items().Where(query).Single().Id);
-        }
-
-        [Theory]
         [InlineData("#eq(Numbers[12],14)")]
         [InlineData("#eq(Numbers[12].ToString{},14)")]
         [InlineData("#eq(Seq[0],2)")]
         [InlineData("#gt(Seq.Sum{},100)")]
-        public void Where_reads_arrays_sequences_and_their_methods(string query)
+        public void Values_are_read_as_the_member_type_through_arrays_sequences_and_their_methods(string query)
         {
             Assert.Equal(2, Items().Where(query).Single().Id);
         }
