@@ -101,7 +101,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                     throw new ArgumentException("Specified property not found.");
 
                 var propertyMemberExpression = Expression.MakeMemberAccess(ParameterExpression, property);
-                var propertyLambda = Expression.Lambda(propertyMemberExpression, ParameterExpression);
 
                 // Skips the property name plus its dot, so "Items.$any[x]" leaves "$any[x]".
                 // Without a dot, Skip simply yields an empty remainder.
@@ -151,7 +150,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                     throw new ArgumentException("Specified property not found.");
 
                 var propertyMemberExpression = Expression.MakeMemberAccess(ParameterExpression, property);
-                var propertyLambda = Expression.Lambda(propertyMemberExpression, ParameterExpression);
 
                 var innerQueryRemainder = String.Concat(InnerQuery.Skip(propertyName.Length + 1));
                 var innerParameterExpression = Expression.Parameter(property.PropertyType.GenericTypeArguments.Single(), "");

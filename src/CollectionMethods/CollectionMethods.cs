@@ -102,7 +102,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods {
 				if (pi == null)
 					throw new ArgumentException("Specified property not found.");
 				var memberExpression = Expression.MakeMemberAccess(ParameterExpression, pi);
-				var lambdaMember = Expression.Lambda(memberExpression, ParameterExpression);
 
 				// Evaluate inner collection query segment
 				var innerCollectionQuery = new string(InnerQuery.Skip(collectionMemberName.Length + 1).ToArray());
@@ -152,7 +151,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods {
 				if (pi == null)
 					throw new ArgumentException("Specified property not found.");
 				var memberExpression = Expression.MakeMemberAccess(ParameterExpression, pi);
-				var lambdaMember = Expression.Lambda(memberExpression, ParameterExpression);
 
 				// Evaluate inner collection query segment
 				var innerCollectionQuery = new string(InnerQuery.Skip(collectionMemberName.Length + 1).ToArray());

@@ -99,7 +99,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                     throw new ArgumentException("Specified property not found.");
 
                 var propertyMemberExpression = Expression.MakeMemberAccess(ParameterExpression, property);
-                var propertyLambda = Expression.Lambda(propertyMemberExpression, ParameterExpression);
 
                 // The remainder after "Name." is parsed as a nested collection method on that
                 // property's elements.
@@ -146,7 +145,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                     throw new ArgumentException("Specified property not found.");
 
                 var propertyMemberExpression = Expression.MakeMemberAccess(ParameterExpression, property);
-                var propertyLambda = Expression.Lambda(propertyMemberExpression, ParameterExpression);
 
                 var innerQueryRemainder = String.Concat(InnerQuery.Skip(propertyName.Length + 1));
                 var innerParameterExpression = Expression.Parameter(property.PropertyType.GenericTypeArguments.Single(), "");

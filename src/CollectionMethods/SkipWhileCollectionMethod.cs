@@ -102,7 +102,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                         throw new ArgumentException("Specified property not found.");
 
                     var prop = Expression.MakeMemberAccess(ParameterExpression, property);
-                    var lambdaProp = Expression.Lambda(prop, ParameterExpression);
 
                     // Skips the name plus the dot, so "Items.take(3)" leaves "take(3)"; with no
                     // dot the remainder is empty.
@@ -167,7 +166,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                         throw new ArgumentException("Specified property not found.");
 
                     var prop = Expression.MakeMemberAccess(ParameterExpression, property);
-                    var lambdaProp = Expression.Lambda(prop, ParameterExpression);
 
                     var restInnerQuery = string.Join("", InnerQuery.Skip(propName.Length + 1));
 

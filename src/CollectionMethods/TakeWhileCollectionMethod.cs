@@ -95,7 +95,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                         throw new ArgumentException("Specified property not found.");
 
                     var prop = Expression.MakeMemberAccess(ParameterExpression, property);
-                    var lambdaProp = Expression.Lambda(prop, ParameterExpression);
 
                     // Skips the name plus the dot; with no dot the remainder is empty.
                     var restInnerQuery = string.Join("", InnerQuery.Skip(propName.Length + 1));
@@ -151,7 +150,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                         throw new ArgumentException("Specified property not found.");
 
                     var prop = Expression.MakeMemberAccess(ParameterExpression, property);
-                    var lambdaProp = Expression.Lambda(prop, ParameterExpression);
 
                     var restInnerQuery = string.Join("", InnerQuery.Skip(propName.Length + 1));
 

@@ -121,7 +121,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                     if( property == null ) throw new ArgumentException( "Specified property not found." );
 
                     var memberAccess = Expression.MakeMemberAccess( ParameterExpression, property );
-                    var memberAccessLambda = Expression.Lambda( memberAccess, ParameterExpression );
 
                     // Skips the name and the dot, e.g. "Orders.where(...)" leaves "where(...)";
                     // with no dot, nothing is left.
@@ -173,7 +172,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                     // The member access uses this object's ParameterExpression, not the element
                     // type of the incoming expression.
                     var memberAccess = Expression.MakeMemberAccess( ParameterExpression, property );
-                    var memberAccessLambda = Expression.Lambda( memberAccess, ParameterExpression );
                     var innerQuery = new string( InnerQuery.Skip( memberName.Length + 1 ).ToArray() );
                     var innerQueryParameter = Expression.Parameter( property.PropertyType.GenericTypeArguments.Single() );
                     var innerMethod = CollectionMethodParser.Parse( innerQueryParameter, innerQuery, memberAccess, property.PropertyType.GenericTypeArguments.Single() );

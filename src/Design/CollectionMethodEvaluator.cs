@@ -314,7 +314,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                                 var lastQueryable = queryableStack.Pop();
                                 var expression = func.ProduceQueryableExpressionUsing(lastQueryable.Expression);
 
-                                finalResult = lastQueryable.Provider.Execute(func.ProduceQueryableExpressionUsing(lastQueryable.Expression));
+                                finalResult = lastQueryable.Provider.Execute(expression);
 
                             }
                             else
