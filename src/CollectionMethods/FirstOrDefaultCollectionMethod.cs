@@ -90,7 +90,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 	            if (propertyInfo == null) throw new System.ArgumentException("Specified property not found.");
 
 	            var accessExpression = Expression.MakeMemberAccess(ParameterExpression, propertyInfo);
-	            var accessLambda = Expression.Lambda(accessExpression, ParameterExpression);
 
 	            // Skips the name and the dot: "Orders.first(x)" leaves "first(x)". With no dot,
 	            // this leaves an empty string.
@@ -136,7 +135,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                 if (propertyInfo == null) throw new System.ArgumentException("Specified property not found.");
 
                 var accessExpression = Expression.MakeMemberAccess(ParameterExpression, propertyInfo);
-                var accessLambda = Expression.Lambda(accessExpression, ParameterExpression);
 
                 var innerQuery = new string(InnerQuery.Skip(dot.Length + 1).ToArray());
                 var tempParameter = Expression.Parameter(propertyInfo.PropertyType.GenericTypeArguments.Single(), "");

@@ -88,8 +88,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                     return ExtractMemberReturnType(propertyTail, lastIterationType.GetProperty(tempMemberName).PropertyType);
                 else
                 {
-                    var idx = string.Concat(tempMemberName.Reverse().TakeWhile(x => x != '[').Skip(1));
-                    var arrayIdx = int.Parse(idx);
                     var prop = string.Concat(memberName.TakeWhile(x => x != '['));
                     var info = lastIterationType.GetProperty(prop);
                     return ExtractMemberReturnType(propertyTail, info.PropertyType.GetElementType() ?? info.PropertyType.GetGenericArguments()[0]);
