@@ -137,10 +137,10 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
         {
             var memberExpression = ExtractMemberExpression(MemberName);
             var constantExpression = Expression.Constant(MemberValue, MemberType);
-            var equalExpression = Expression.GreaterThan(memberExpression, constantExpression);
+            var comparisonExpression = Expression.GreaterThan(memberExpression, constantExpression);
             // The lambda reuses the constructor's parameter, so it binds to the same parameter the
             // member expression uses.
-            return Expression.Lambda(equalExpression, ParameterExpression);
+            return Expression.Lambda(comparisonExpression, ParameterExpression);
         }
     }
 }

@@ -138,10 +138,10 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
         {
             var memberExpression = ExtractMemberExpression(MemberName);
             var constantExpression = Expression.Constant(MemberValue, MemberType);
-            var equalExpression = Expression.GreaterThanOrEqual(memberExpression, constantExpression);
+            var comparisonExpression = Expression.GreaterThanOrEqual(memberExpression, constantExpression);
             // Reuses the constructor's parameter so the member access and the lambda share one
             // parameter.
-            return Expression.Lambda(equalExpression, ParameterExpression);
+            return Expression.Lambda(comparisonExpression, ParameterExpression);
         }
     }
 }

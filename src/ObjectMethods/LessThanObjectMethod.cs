@@ -34,15 +34,15 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             MemberName = member;
             // Keeps everything from the members delimiter on, including the delimiter itself,
             // which the Substring(1, ...) calls below drop.
-            var staticMemberValue = string.Concat(query.SkipWhile(x => x.ToString() != MembersDelimiter));
+            var memberValue = string.Concat(query.SkipWhile(x => x.ToString() != MembersDelimiter));
 
             var val = "";
             // A trailing ")" closes the clause and is stripped along with the leading delimiter;
             // otherwise only the delimiter is removed. Nothing after the delimiter makes val
             // empty.
-            if (staticMemberValue.EndsWith(")", StringComparison.InvariantCulture))
-                val = staticMemberValue.Substring(1, staticMemberValue.Length - 2);
-            else val = staticMemberValue.Substring(1, staticMemberValue.Length - 1);
+            if (memberValue.EndsWith(")", StringComparison.InvariantCulture))
+                val = memberValue.Substring(1, memberValue.Length - 2);
+            else val = memberValue.Substring(1, memberValue.Length - 1);
 
             if (MemberType.IsEnum)
                 MemberValue = Enum.Parse(MemberType, val);
@@ -134,19 +134,19 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
 
         public override Expression Produce()
         {
-            var expresion = ExtractMemberExpression(MemberName);
+            var memberExpression = ExtractMemberExpression(MemberName);
             // The constant is typed as MemberType so both sides of the comparison share one type;
             // LessThan throws for types with no ordering operator, such as string or bool.
             var constant = Expression.Constant(MemberValue, MemberType);
-            return Expression.LessThan(expresion, constant);
+            return Expression.LessThan(memberExpression, constant);
         }
 
         public override LambdaExpression ProduceLambda()
         {
-            var expresion = ExtractMemberExpression(MemberName);
+            var memberExpression = ExtractMemberExpression(MemberName);
             var constant = Expression.Constant(MemberValue, MemberType);
-            var equals = Expression.LessThan(expresion, constant);
-            return Expression.Lambda(equals, ParameterExpression);
+            var comparison = Expression.LessThan(memberExpression, constant);
+            return Expression.Lambda(comparison, ParameterExpression);
         }
     }
 }

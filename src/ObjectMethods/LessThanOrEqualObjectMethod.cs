@@ -33,11 +33,11 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             MemberName = member;
             // The value text starts at the members delimiter; the leading delimiter and an
             // optional closing ")" are removed next.
-            var staticMemberValue = string.Concat(query.SkipWhile(x => x.ToString() != MembersDelimiter));
+            var memberValue = string.Concat(query.SkipWhile(x => x.ToString() != MembersDelimiter));
             var val = "";
-            if (staticMemberValue.EndsWith(")", StringComparison.InvariantCulture))
-                val = staticMemberValue.Substring(1, staticMemberValue.Length - 2);
-            else val = staticMemberValue.Substring(1, staticMemberValue.Length - 1);
+            if (memberValue.EndsWith(")", StringComparison.InvariantCulture))
+                val = memberValue.Substring(1, memberValue.Length - 2);
+            else val = memberValue.Substring(1, memberValue.Length - 1);
 
             if (MemberType.IsEnum)
                 MemberValue = Enum.Parse(MemberType, val);
@@ -129,19 +129,19 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
 
         public override Expression Produce()
         {
-            var expresion = ExtractMemberExpression(MemberName);
+            var memberExpression = ExtractMemberExpression(MemberName);
             var constant = Expression.Constant(MemberValue, MemberType);
             // LessThanOrEqual needs an ordering operator on MemberType, so members such as string,
             // Guid or bool throw here.
-            return Expression.LessThanOrEqual(expresion, constant);
+            return Expression.LessThanOrEqual(memberExpression, constant);
         }
 
         public override LambdaExpression ProduceLambda()
         {
-            var expresion = ExtractMemberExpression(MemberName);
+            var memberExpression = ExtractMemberExpression(MemberName);
             var constant = Expression.Constant(MemberValue, MemberType);
-            var equals = Expression.LessThanOrEqual(expresion, constant);
-            return Expression.Lambda(equals, ParameterExpression);
+            var comparison = Expression.LessThanOrEqual(memberExpression, constant);
+            return Expression.Lambda(comparison, ParameterExpression);
         }
     }
 }

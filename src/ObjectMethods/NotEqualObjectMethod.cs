@@ -36,13 +36,13 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             var member = string.Concat(query.TakeWhile(x => x.ToString() != MembersDelimiter));
             MemberType = ExtractMemberReturnType(member);
             MemberName = member;
-            var staticMemberValue = string.Concat(query.SkipWhile(x => x.ToString() != MembersDelimiter));
+            var memberValue = string.Concat(query.SkipWhile(x => x.ToString() != MembersDelimiter));
             var val = "";
             // Removes the leading delimiter and, if present, a trailing ")" to leave the bare
             // value.
-            if (staticMemberValue.EndsWith(")", StringComparison.InvariantCulture))
-                val = staticMemberValue.Substring(1, staticMemberValue.Length - 2);
-            else val = staticMemberValue.Substring(1, staticMemberValue.Length - 1);
+            if (memberValue.EndsWith(")", StringComparison.InvariantCulture))
+                val = memberValue.Substring(1, memberValue.Length - 2);
+            else val = memberValue.Substring(1, memberValue.Length - 1);
 
             if (MemberType.IsEnum)
                 MemberValue = Enum.Parse(MemberType, val);
@@ -140,7 +140,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
             // numbers that match no named member, and IsDefined rejects those.
             if (MemberType.IsEnum)
             {
-                var expresion1 = ExtractMemberExpression(MemberName);
+                var enumMemberExpression = ExtractMemberExpression(MemberName);
 
                 if (!Enum.IsDefined(MemberType, MemberValue))
                     throw new InvalidCastException("Specified enum parameter is not defined.");
@@ -149,28 +149,28 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 // MemberType itself for the constant.
                 var value = Enum.Parse(MemberType, MemberValue.ToString());
 
-                var expresion2 = Expression.Constant(value, MemberType);
+                var enumConstant = Expression.Constant(value, MemberType);
 
-                return Expression.NotEqual(expresion1, expresion2);
+                return Expression.NotEqual(enumMemberExpression, enumConstant);
             }
 
-            var expresion = ExtractMemberExpression(MemberName);
+            var memberExpression = ExtractMemberExpression(MemberName);
             var constant = Expression.Constant(MemberValue, MemberType);
             // NotEqual works for any type with equality, so strings are compared here with the ==
             // operator.
-            return Expression.NotEqual(expresion, constant);
+            return Expression.NotEqual(memberExpression, constant);
         }
 
         private UnaryExpression ExtractStringMethodExpression()
         {
-            var expresion = ExtractMemberExpression(MemberName);
+            var memberExpression = ExtractMemberExpression(MemberName);
 
             ConstantExpression constant = Expression.Constant(MemberValue, MemberType);
             // The Equals call needs a member type whose Equals takes a StringComparison, as string
             // does; for other types, building the call throws.
             ConstantExpression stringComparison = Expression.Constant(StringComparison.InvariantCulture);
 
-            var notMethod = Expression.Not(Expression.Call(expresion, "Equals", null, constant, stringComparison));
+            var notMethod = Expression.Not(Expression.Call(memberExpression, "Equals", null, constant, stringComparison));
             return notMethod;
         }
 
@@ -178,7 +178,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
         {
             if (MemberType.IsEnum)
             {
-                var expresion1 = ExtractMemberExpression(MemberName);
+                var enumMemberExpression = ExtractMemberExpression(MemberName);
 
                 // Same enum check as in Produce; an undefined value throws when the lambda is
                 // built, not when the clause is parsed.
@@ -187,16 +187,16 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
 
                 var value = Enum.Parse(MemberType, MemberValue.ToString());
 
-                var expresion2 = Expression.Constant(value, MemberType);
+                var enumConstant = Expression.Constant(value, MemberType);
 
-                var notEqual = Expression.NotEqual(expresion1, expresion2);
+                var notEqual = Expression.NotEqual(enumMemberExpression, enumConstant);
                 return Expression.Lambda(notEqual, ParameterExpression);
             }
 
-            var expresion = ExtractMemberExpression(MemberName);
+            var memberExpression = ExtractMemberExpression(MemberName);
             var constant = Expression.Constant(MemberValue, MemberType);
-            var equals = Expression.NotEqual(expresion, constant);
-            return Expression.Lambda(equals, ParameterExpression);
+            var comparison = Expression.NotEqual(memberExpression, constant);
+            return Expression.Lambda(comparison, ParameterExpression);
         }
 
     }
