@@ -54,8 +54,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 
             public static Expression ProduceQueryableExpression(Expression queryableExpressionTree, Type collectionType, string innerQuery)
             {
-                var ext = new AnyCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
-                return ext.ProduceQueryableExpression();
+                var collectionMethod = new AnyCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
+                return collectionMethod.ProduceQueryableExpression();
             }
 
             public override LambdaExpression ProduceEnumerableLambdaExpression()

@@ -116,8 +116,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods {
 
 				// The nested query runs on the member access in place, so it is built as an
 				// Enumerable call on an instance rather than as a Queryable call.
-				var ceb = collectionMethod.ProduceQueryableExpressionUsingInstance(memberExpression);
-				var lambdaFinal = Expression.Lambda(ceb, ParameterExpression);
+				var innerExpression = collectionMethod.ProduceQueryableExpressionUsingInstance(memberExpression);
+				var lambdaFinal = Expression.Lambda(innerExpression, ParameterExpression);
 				// The outer lambda maps each element to its nested result. It is quoted because
 				// Queryable.LastOrDefault expects an expression tree.
 				return Expression.Call(typeof(Queryable), "LastOrDefault", new[] { CollectionType }, QueryableExpressionTree, Expression.Quote(lambdaFinal));
@@ -160,8 +160,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods {
 					pi.PropertyType.GenericTypeArguments.Single()
 					);
 
-				var ceb = collectionMethod.ProduceQueryableExpressionUsingInstance(memberExpression);
-				var lambdaFinal = Expression.Lambda(ceb, ParameterExpression);
+				var innerExpression = collectionMethod.ProduceQueryableExpressionUsingInstance(memberExpression);
+				var lambdaFinal = Expression.Lambda(innerExpression, ParameterExpression);
 				return Expression.Call(typeof(Queryable), "LastOrDefault", new[] { CollectionType }, expression, Expression.Quote(lambdaFinal));
 			}
 		}

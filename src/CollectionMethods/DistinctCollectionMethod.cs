@@ -52,8 +52,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 
         public static Expression ProduceQueryableExpression(Expression queryableExpressionTree, Type collectionType, string innerQuery)
         {
-            var ext = new DistinctCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
-            return ext.ProduceQueryableExpression();
+            var collectionMethod = new DistinctCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
+            return collectionMethod.ProduceQueryableExpression();
         }
 
         public override LambdaExpression ProduceEnumerableLambdaExpression()
@@ -105,8 +105,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                 // argument of IQueryable<IGrouping<TKey,T>>.
                 var expGroupByParam = Expression.Parameter(expGroupBy.Type.GetGenericArguments().Single(), "s");
                 // A group is never empty, so First cannot throw here.
-                var expGroupBy2 = Expression.Call(typeof(Enumerable), "First", new[] { CollectionType }, expGroupByParam);
-                var expGroupByLambda = Expression.Lambda(expGroupBy2, expGroupByParam);
+                var expFirst = Expression.Call(typeof(Enumerable), "First", new[] { CollectionType }, expGroupByParam);
+                var expGroupByLambda = Expression.Lambda(expFirst, expGroupByParam);
                 
                 var expSelect = Expression.Call(typeof(Queryable), "Select", new[] { expGroupByParam.Type, CollectionType }, expGroupBy, Expression.Quote(expGroupByLambda));
 
@@ -142,8 +142,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                 var expGroupBy = Expression.Call(typeof(Enumerable), "GroupBy", new[] { CollectionType, selectExp.Type }, expression, selectLamb);
                 var expGroupByParam = Expression.Parameter(expGroupBy.Type.GetGenericArguments().Single(), "s");
                 // FirstOrDefault is used on each group, which always holds at least one element.
-                var expGroupBy2 = Expression.Call(typeof(Enumerable), "FirstOrDefault", new[] { CollectionType }, expGroupByParam);
-                var expGroupByLambda = Expression.Lambda(expGroupBy2, expGroupByParam);
+                var expFirst = Expression.Call(typeof(Enumerable), "FirstOrDefault", new[] { CollectionType }, expGroupByParam);
+                var expGroupByLambda = Expression.Lambda(expFirst, expGroupByParam);
 
                 var expSelect = Expression.Call(typeof(Enumerable), "Select", new[] { expGroupByParam.Type, CollectionType }, expGroupBy, expGroupByLambda);
                 return expSelect;

@@ -97,10 +97,10 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 		        // Single() requires the property type to have exactly one generic argument, for
 		        // example List<T>; a non-generic or two-argument type throws.
 		        var tempParameter = Expression.Parameter(propertyInfo.PropertyType.GenericTypeArguments.Single(), "");
-	            var cm = CollectionMethodParser.Parse(tempParameter, innerQuery, accessExpression, propertyInfo.PropertyType.GenericTypeArguments.Single());
+	            var innerMethod = CollectionMethodParser.Parse(tempParameter, innerQuery, accessExpression, propertyInfo.PropertyType.GenericTypeArguments.Single());
 	            // The nested method is applied with Enumerable to the member access, so it runs
 	            // inside the outer predicate rather than as a separate Queryable call.
-	            var expression = cm.ProduceQueryableExpressionUsingInstance(accessExpression);
+	            var expression = innerMethod.ProduceQueryableExpressionUsingInstance(accessExpression);
 	            var innerLambda = Expression.Lambda(expression, ParameterExpression);
 
 			    return Expression.Call(typeof(Queryable), "FirstOrDefault", new System.Type[] { this.CollectionType }, this.QueryableExpressionTree, Expression.Quote(innerLambda));
@@ -138,8 +138,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 
                 var innerQuery = new string(InnerQuery.Skip(dot.Length + 1).ToArray());
                 var tempParameter = Expression.Parameter(propertyInfo.PropertyType.GenericTypeArguments.Single(), "");
-                var cm = CollectionMethodParser.Parse(tempParameter, innerQuery, accessExpression, propertyInfo.PropertyType.GenericTypeArguments.Single());
-                var exp = cm.ProduceQueryableExpressionUsingInstance(accessExpression);
+                var innerMethod = CollectionMethodParser.Parse(tempParameter, innerQuery, accessExpression, propertyInfo.PropertyType.GenericTypeArguments.Single());
+                var exp = innerMethod.ProduceQueryableExpressionUsingInstance(accessExpression);
                 var innerLambda = Expression.Lambda(exp, ParameterExpression);
                 
                 // This branch still uses CollectionType and ParameterExpression, so they must

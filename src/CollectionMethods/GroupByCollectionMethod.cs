@@ -77,8 +77,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 		    // of them together.
 		    if (properties.Count > 1)
 		    {
-		        var list = new List<DynamicProperty>();
-		        var list2 = new List<Expression>();
+		        var dynamicProperties = new List<DynamicProperty>();
+		        var expressions = new List<Expression>();
 
 		        foreach (var property in properties)
 		        {
@@ -88,39 +88,39 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 		            {
 		                var items = property.Split(new string[] {" as "}, StringSplitOptions.RemoveEmptyEntries);
 		                var accessExpression = ExtractMemberExpression(items[0], this.ParameterExpression);
-		                list2.Add(accessExpression);
-		                list.Add(new DynamicProperty(items[1], accessExpression.Type, false));
+		                expressions.Add(accessExpression);
+		                dynamicProperties.Add(new DynamicProperty(items[1], accessExpression.Type, false));
                     }
 		            else
 		            {
 
 		                var accessExpression = ExtractMemberExpression(property, this.ParameterExpression);
-		                list2.Add(accessExpression);
+		                expressions.Add(accessExpression);
 		                if (property.Contains("."))
 		                {
 		                    // Names the key after the last path segment: "Customer.Address.City"
 		                    // gives "City". Two keys ending in the same segment give duplicate
 		                    // names, so give one an alias.
-		                    var tempmembername = new string(new string(property.Reverse().TakeWhile(x => x != '.').ToArray()).Reverse().ToArray());
-		                    list.Add(new DynamicProperty(tempmembername, accessExpression.Type, false));
+		                    var lastMemberName = new string(new string(property.Reverse().TakeWhile(x => x != '.').ToArray()).Reverse().ToArray());
+		                    dynamicProperties.Add(new DynamicProperty(lastMemberName, accessExpression.Type, false));
 		                }
 		                else
-		                    list.Add(new DynamicProperty(property, accessExpression.Type, false));
+		                    dynamicProperties.Add(new DynamicProperty(property, accessExpression.Type, false));
 		            }
 		        }
 
-                // Property i of the dynamic class is bound to expression i, so list and list2 must
-                // stay in the same order.
-                var tupleType = ClassFactory.Instance.GetDynamicClass(list);
-                var bindings = new MemberBinding[list.Count];
+                // Property i of the dynamic class is bound to expression i, so dynamicProperties
+                // and expressions must stay in the same order.
+                var tupleType = ClassFactory.Instance.GetDynamicClass(dynamicProperties);
+                var bindings = new MemberBinding[dynamicProperties.Count];
                 for (int i = 0; i < bindings.Length; i++)
                 {
-                    bindings[i] = Expression.Bind(tupleType.GetProperty(list[i].Name), list2[i]);
+                    bindings[i] = Expression.Bind(tupleType.GetProperty(dynamicProperties[i].Name), expressions[i]);
                 }
                 var newExpression = Expression.MemberInit(Expression.New(tupleType), bindings);
-                var access_lambda = Expression.Lambda(newExpression, this.ParameterExpression);
+                var accessLambda = Expression.Lambda(newExpression, this.ParameterExpression);
 
-                return Expression.Call(typeof(Queryable), "GroupBy", new System.Type[] { this.CollectionType, access_lambda.Body.Type }, this.QueryableExpressionTree, Expression.Quote(access_lambda));
+                return Expression.Call(typeof(Queryable), "GroupBy", new System.Type[] { this.CollectionType, accessLambda.Body.Type }, this.QueryableExpressionTree, Expression.Quote(accessLambda));
 			}
 
 
@@ -131,21 +131,21 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             {
                 var items = name.Split(new string[] { " as " }, StringSplitOptions.RemoveEmptyEntries);
                 var accessExpression = ExtractMemberExpression(items[0], this.ParameterExpression);
-                var list = new List<DynamicProperty>();
-                var list2 = new List<Expression>();
-                list2.Add(accessExpression);
-                list.Add(new DynamicProperty(items[1], accessExpression.Type, false));
+                var dynamicProperties = new List<DynamicProperty>();
+                var expressions = new List<Expression>();
+                expressions.Add(accessExpression);
+                dynamicProperties.Add(new DynamicProperty(items[1], accessExpression.Type, false));
 
-                var tupleType = ClassFactory.Instance.GetDynamicClass(list);
-                var bindings = new MemberBinding[list.Count];
+                var tupleType = ClassFactory.Instance.GetDynamicClass(dynamicProperties);
+                var bindings = new MemberBinding[dynamicProperties.Count];
                 for (int i = 0; i < bindings.Length; i++)
                 {
-                    bindings[i] = Expression.Bind(tupleType.GetProperty(list[i].Name), list2[i]);
+                    bindings[i] = Expression.Bind(tupleType.GetProperty(dynamicProperties[i].Name), expressions[i]);
                 }
                 var newExpression = Expression.MemberInit(Expression.New(tupleType), bindings);
-                var access_lambda = Expression.Lambda(newExpression, this.ParameterExpression);
+                var accessLambda = Expression.Lambda(newExpression, this.ParameterExpression);
 
-                return Expression.Call(typeof(Queryable), "GroupBy", new System.Type[] { this.CollectionType, access_lambda.Body.Type }, this.QueryableExpressionTree, Expression.Quote(access_lambda));
+                return Expression.Call(typeof(Queryable), "GroupBy", new System.Type[] { this.CollectionType, accessLambda.Body.Type }, this.QueryableExpressionTree, Expression.Quote(accessLambda));
             }
             else
             {
@@ -204,8 +204,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                 // "Items[2]" gives "2"; int.Parse throws on a non-numeric or missing index.
                 var indexString = new string(memberName.Reverse().Skip(1).TakeWhile(x => x != '[').Reverse().ToArray());
                 var index = int.Parse(indexString);
-                var nextMemberName = new string(memberName.TakeWhile(x => x != '[').ToArray());
-                var memberExp = Expression.Property(lastExpression, nextMemberName);
+                var indexedMemberName = new string(memberName.TakeWhile(x => x != '[').ToArray());
+                var memberExp = Expression.Property(lastExpression, indexedMemberName);
 
                 // A string is indexed through ToCharArray, so the key is a char.
                 if (memberExp.Type == typeof (string))
@@ -235,11 +235,11 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                 // Uses the value's first generic argument as the element type; of the overloads
                 // with that name, the one whose only parameter is IQueryable of that type is taken.
                 var queryableMethodInfo = typeof(System.Linq.Queryable).GetMethods().Where(x => x.Name == tempMemberName && x.GetParameters().Length == 1).Select(x => x.IsGenericMethodDefinition ? x.MakeGenericMethod(new System.Type[] { lastExpression.Type.GetGenericArguments()[0] }) : x).FirstOrDefault(x => x.GetParameters()[0].ParameterType == typeof(IQueryable<>).MakeGenericType(lastExpression.Type.GetGenericArguments()[0]));
-                var enumarableMethodInfo = typeof(System.Linq.Enumerable).GetMethods().FirstOrDefault(x => x.Name == "AsEnumerable").MakeGenericMethod(new System.Type[] { lastExpression.Type.GetGenericArguments()[0] });
+                var asEnumerableMethodInfo = typeof(System.Linq.Enumerable).GetMethods().FirstOrDefault(x => x.Name == "AsEnumerable").MakeGenericMethod(new System.Type[] { lastExpression.Type.GetGenericArguments()[0] });
                 var asQueryableMethodInfo = typeof(System.Linq.Queryable).GetMethods().FirstOrDefault(x => x.Name == "AsQueryable").MakeGenericMethod(new System.Type[] { lastExpression.Type.GetGenericArguments()[0] });
 
-                var enumarableExpression = Expression.Call(null, enumarableMethodInfo, lastExpression);
-                var asQueryableExpression = Expression.Call(null, asQueryableMethodInfo, enumarableExpression);
+                var asEnumerableExpression = Expression.Call(null, asEnumerableMethodInfo, lastExpression);
+                var asQueryableExpression = Expression.Call(null, asQueryableMethodInfo, asEnumerableExpression);
 
                 return Expression.Call(null, queryableMethodInfo, asQueryableExpression);
             }
@@ -252,8 +252,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             {
                 var indexString = new string(first.Reverse().Skip(1).TakeWhile(x => x != '[').Reverse().ToArray());
                 var index = int.Parse(indexString);
-                var nextMemberName = new string(memberName.TakeWhile(x => x != '[').ToArray());
-                var memberExp = Expression.Property(lastExpression, nextMemberName);
+                var indexedMemberName = new string(memberName.TakeWhile(x => x != '[').ToArray());
+                var memberExp = Expression.Property(lastExpression, indexedMemberName);
 
                 if (memberExp.Type == typeof (string))
                 {

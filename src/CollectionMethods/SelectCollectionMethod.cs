@@ -54,8 +54,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
          Expression queryableExpressionTree,
          Type collectionType, string innerQuery)
       {
-         var sm = new SelectCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
-         return sm.ProduceQueryableExpression();
+         var collectionMethod = new SelectCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
+         return collectionMethod.ProduceQueryableExpression();
       }
 
       public override LambdaExpression ProduceEnumerableLambdaExpression()
@@ -74,10 +74,10 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             {
                if (propertyName.Contains(" as "))
                {
-                  var properyInfoTemp = propertyName.Split(new[] {" as "}, StringSplitOptions.RemoveEmptyEntries);
-                  var memberExpression = ExtractMemberExpression(properyInfoTemp[0], ParameterExpression);
+                  var pathAndAlias = propertyName.Split(new[] {" as "}, StringSplitOptions.RemoveEmptyEntries);
+                  var memberExpression = ExtractMemberExpression(pathAndAlias[0], ParameterExpression);
                   expression.Add(memberExpression);
-                  dynamicProperties.Add(new DynamicProperty(properyInfoTemp[1], memberExpression.Type, false));
+                  dynamicProperties.Add(new DynamicProperty(pathAndAlias[1], memberExpression.Type, false));
                }
                else
                {
@@ -85,8 +85,8 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                   expression.Add(memberExpression);
                   if (propertyName.Contains("."))
                   {
-                     var nameToUSe = new string(propertyName.Reverse().TakeWhile(x => x != '.').Reverse().ToArray());
-                     dynamicProperties.Add(new DynamicProperty(nameToUSe, memberExpression.Type, false));
+                     var nameToUse = new string(propertyName.Reverse().TakeWhile(x => x != '.').Reverse().ToArray());
+                     dynamicProperties.Add(new DynamicProperty(nameToUse, memberExpression.Type, false));
                   }
                   else
                      dynamicProperties.Add(new DynamicProperty(propertyName, memberExpression.Type, false));
@@ -117,10 +117,10 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 
          if (propertyTemp.Contains(" as "))
          {
-            var properyInfoTemp = propertyTemp.Split(new[] { " as " }, StringSplitOptions.RemoveEmptyEntries);
-            var memberExpression = ExtractMemberExpression(properyInfoTemp[0], ParameterExpression);
+            var pathAndAlias = propertyTemp.Split(new[] { " as " }, StringSplitOptions.RemoveEmptyEntries);
+            var memberExpression = ExtractMemberExpression(pathAndAlias[0], ParameterExpression);
             expression.Add(memberExpression);
-            dynamicProperties.Add(new DynamicProperty(properyInfoTemp[1], memberExpression.Type, false));
+            dynamicProperties.Add(new DynamicProperty(pathAndAlias[1], memberExpression.Type, false));
             var dynamicClass = ClassFactory.Instance.GetDynamicClass(dynamicProperties);
 
             var bindings = new MemberBinding[dynamicProperties.Count];
@@ -185,19 +185,19 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
             var index = int.Parse(tempIndex);
 
             var tempMemberName = new string(memberName.TakeWhile(x => x != '[').ToArray());
-            var memberExpreesion = Expression.Property(lastExpression, tempMemberName);
+            var memberExpression = Expression.Property(lastExpression, tempMemberName);
 
-            if (memberExpreesion.Type == typeof(string))
+            if (memberExpression.Type == typeof(string))
             {
                var mToCharArray = typeof(string).GetMethod("ToCharArray", Type.EmptyTypes);
-               var charArr = Expression.Call(memberExpreesion, mToCharArray);
+               var charArr = Expression.Call(memberExpression, mToCharArray);
                return Expression.ArrayAccess(charArr, Expression.Constant(index));
             }
             else
             {
-               var mToArray = memberExpreesion.Type.GetMethod("ToArray", Type.EmptyTypes);
-               Expression imageArr = memberExpreesion.Type.IsArray ? memberExpreesion : mToArray != null ? Expression.Call(memberExpreesion, mToArray) : Expression.Call(typeof(Enumerable), "ToArray", memberExpreesion.Type.GetGenericArguments(), memberExpreesion);
-               return Expression.ArrayAccess(imageArr, Expression.Constant(index));
+               var mToArray = memberExpression.Type.GetMethod("ToArray", Type.EmptyTypes);
+               Expression itemArr = memberExpression.Type.IsArray ? memberExpression : mToArray != null ? Expression.Call(memberExpression, mToArray) : Expression.Call(typeof(Enumerable), "ToArray", memberExpression.Type.GetGenericArguments(), memberExpression);
+               return Expression.ArrayAccess(itemArr, Expression.Constant(index));
             }
          }
 
@@ -205,14 +205,14 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
          {
             var tempMemberName = new string(memberName.TakeWhile(x => x != '(').ToArray());
 
-            var mAsQueryable = lastExpression.Type.GetMethod(tempMemberName, Type.EmptyTypes);
-            if (mAsQueryable != null) return Expression.Call(lastExpression, mAsQueryable);
+            var mOwnMethod = lastExpression.Type.GetMethod(tempMemberName, Type.EmptyTypes);
+            if (mOwnMethod != null) return Expression.Call(lastExpression, mOwnMethod);
 
-            var mFirstOrDefault = typeof(Queryable).GetMethods().Where(x =>  x.Name == tempMemberName && x.GetParameters().Length == 1).Select(x => x.IsGenericMethodDefinition ? x.MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]) : x).FirstOrDefault(x => x.GetParameters()[0].ParameterType == typeof(IQueryable<>).MakeGenericType(lastExpression.Type.GetGenericArguments()[0]));
+            var mQueryableMethod = typeof(Queryable).GetMethods().Where(x =>  x.Name == tempMemberName && x.GetParameters().Length == 1).Select(x => x.IsGenericMethodDefinition ? x.MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]) : x).FirstOrDefault(x => x.GetParameters()[0].ParameterType == typeof(IQueryable<>).MakeGenericType(lastExpression.Type.GetGenericArguments()[0]));
             var mAsEnumerable = typeof(Enumerable).GetMethods().FirstOrDefault(x => x.Name == "AsEnumerable").MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
             var mAsQueryableOf = typeof(Queryable).GetMethods().FirstOrDefault(x => x.Name == "AsQueryable").MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]);
 
-            return Expression.Call(null, mFirstOrDefault, Expression.Call(null, mAsQueryableOf, Expression.Call(null, mAsEnumerable, lastExpression)));
+            return Expression.Call(null, mQueryableMethod, Expression.Call(null, mAsQueryableOf, Expression.Call(null, mAsEnumerable, lastExpression)));
          }
 
 
@@ -224,18 +224,18 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
          var indexInner = int.Parse(tempIndexInner);
 
          var tempMemberNameInner = new string(memberName.TakeWhile(x => x != '[').ToArray());
-         var memberExpreesionInner = Expression.Property(lastExpression, tempMemberNameInner);
+         var memberExpressionInner = Expression.Property(lastExpression, tempMemberNameInner);
 
-         if (memberExpreesionInner.Type == typeof(string))
+         if (memberExpressionInner.Type == typeof(string))
          {
             var mToCharArray = typeof(string).GetMethod("ToCharArray", Type.EmptyTypes);
-            var charArr = Expression.Call(memberExpreesionInner, mToCharArray);
+            var charArr = Expression.Call(memberExpressionInner, mToCharArray);
             return ExtractMemberExpression(memberNameInnerRest, Expression.ArrayAccess(charArr, Expression.Constant(indexInner)));
          }
 
-         var mToArrayInner = memberExpreesionInner.Type.GetMethod("ToArray", Type.EmptyTypes);
-         Expression imageArrInner = memberExpreesionInner.Type.IsArray ? memberExpreesionInner : mToArrayInner != null ? Expression.Call(memberExpreesionInner, mToArrayInner) : Expression.Call(typeof(Enumerable), "ToArray", memberExpreesionInner.Type.GetGenericArguments(), memberExpreesionInner);
-         return ExtractMemberExpression(memberNameInnerRest, Expression.ArrayAccess(imageArrInner, Expression.Constant(indexInner)));
+         var mToArrayInner = memberExpressionInner.Type.GetMethod("ToArray", Type.EmptyTypes);
+         Expression itemArrInner = memberExpressionInner.Type.IsArray ? memberExpressionInner : mToArrayInner != null ? Expression.Call(memberExpressionInner, mToArrayInner) : Expression.Call(typeof(Enumerable), "ToArray", memberExpressionInner.Type.GetGenericArguments(), memberExpressionInner);
+         return ExtractMemberExpression(memberNameInnerRest, Expression.ArrayAccess(itemArrInner, Expression.Constant(indexInner)));
       }
    }
 }

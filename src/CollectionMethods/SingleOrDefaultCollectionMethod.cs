@@ -39,9 +39,9 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
          Expression queryableExpressionTree,
          Type collectionType, string innerQuery)
       {
-         var sm =
+         var collectionMethod =
            new SingleOrDefaultCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
-         return sm.ProduceQueryableExpression();
+         return collectionMethod.ProduceQueryableExpression();
       }
 
       public override LambdaExpression ProduceEnumerableLambdaExpression()

@@ -45,27 +45,27 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
          Expression queryableExpressionTree,
          Type collectionType, string innerQuery)
       {
-         var sm =
+         var collectionMethod =
            new SkipCollectionMethod(queryableExpressionTree, collectionType, innerQuery);
-         return sm.ProduceQueryableExpression();
+         return collectionMethod.ProduceQueryableExpression();
       }
 
       public override Expression ProduceQueryableExpression()
       {
-         var selectCount = Expression.Constant(int.Parse(InnerQuery), typeof(int));
-         return Expression.Call(typeof(Queryable), nameof(Queryable.Skip), new[] { CollectionType }, QueryableExpressionTree, selectCount);
+         var skipCount = Expression.Constant(int.Parse(InnerQuery), typeof(int));
+         return Expression.Call(typeof(Queryable), nameof(Queryable.Skip), new[] { CollectionType }, QueryableExpressionTree, skipCount);
       }
 
       public override Expression ProduceQueryableExpressionUsing(Expression expression)
       {
-         var selectCount = Expression.Constant(int.Parse(InnerQuery), typeof(int));
-         return Expression.Call(typeof(Queryable), nameof(Queryable.Skip), new[] { expression.Type.GetGenericArguments().Single() }, expression, selectCount);
+         var skipCount = Expression.Constant(int.Parse(InnerQuery), typeof(int));
+         return Expression.Call(typeof(Queryable), nameof(Queryable.Skip), new[] { expression.Type.GetGenericArguments().Single() }, expression, skipCount);
       }
 
       public override Expression ProduceQueryableExpressionUsingInstance(Expression expression)
       {
-         var selectCount = Expression.Constant(int.Parse(InnerQuery), typeof(int));
-         return Expression.Call(typeof(Enumerable), nameof(Enumerable.Skip), new[] { CollectionType }, expression, selectCount);
+         var skipCount = Expression.Constant(int.Parse(InnerQuery), typeof(int));
+         return Expression.Call(typeof(Enumerable), nameof(Enumerable.Skip), new[] { CollectionType }, expression, skipCount);
       }
    }
 }

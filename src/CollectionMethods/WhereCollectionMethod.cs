@@ -135,11 +135,11 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
 
                     // This lambda body is the inner method's result; Queryable.Where accepts it
                     // only if that result is a bool.
-                    var whereParameter = Expression.Lambda( innerWhere, ParameterExpression );
+                    var whereLambda = Expression.Lambda( innerWhere, ParameterExpression );
 
                     // Quote keeps the predicate as an expression tree, so a query provider can
                     // translate it instead of running a compiled delegate.
-                    return Expression.Call( typeof( Queryable ), "Where", new[] { CollectionType }, QueryableExpressionTree, Expression.Quote( whereParameter ) );
+                    return Expression.Call( typeof( Queryable ), "Where", new[] { CollectionType }, QueryableExpressionTree, Expression.Quote( whereLambda ) );
                 }
             }
         }
@@ -177,9 +177,9 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.CollectionMethods
                     var innerMethod = CollectionMethodParser.Parse( innerQueryParameter, innerQuery, memberAccess, property.PropertyType.GenericTypeArguments.Single() );
                     var innerWhere = innerMethod.ProduceQueryableExpressionUsingInstance( memberAccess );
 
-                    var whereParameter = Expression.Lambda( innerWhere, ParameterExpression );
+                    var whereLambda = Expression.Lambda( innerWhere, ParameterExpression );
 
-                    return Expression.Call( typeof( Queryable ), "Where", new[] { CollectionType }, expression, Expression.Quote( whereParameter ) );
+                    return Expression.Call( typeof( Queryable ), "Where", new[] { CollectionType }, expression, Expression.Quote( whereLambda ) );
                 }
             }
         }

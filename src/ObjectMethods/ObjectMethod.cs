@@ -126,9 +126,9 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.ObjectMethods
                 var tempMemberName = string.Concat(memberName.TakeWhile(x => x != '{'));
 
                 //Now check if the method exists on the object itself
-                var methodExists = lastExpression.Type.GetMethod(tempMemberName, Type.EmptyTypes);
-                if (methodExists != null)
-                    return Expression.Call(lastExpression, methodExists);
+                var ownMethod = lastExpression.Type.GetMethod(tempMemberName, Type.EmptyTypes);
+                if (ownMethod != null)
+                    return Expression.Call(lastExpression, ownMethod);
 
                 var methodLinq = typeof(Queryable).GetMethods().Where(x => x.Name == tempMemberName && x.GetParameters().Length == 1).Select(x => x.IsGenericMethodDefinition ? x.MakeGenericMethod(lastExpression.Type.GetGenericArguments()[0]) : x).FirstOrDefault(x => x.GetParameters()[0].ParameterType == typeof(IQueryable<>).MakeGenericType(lastExpression.Type.GetGenericArguments()[0]));
 
