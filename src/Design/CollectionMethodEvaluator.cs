@@ -72,7 +72,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                         EnqueueCollectionMethod(builder.ToString(), reader);
                     }
 
-                    else if (c == ' ' || c == ' ')
+                    else if (c == ' ')
                     {
                         reader.Read();
                     }
@@ -259,7 +259,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                         EnqueueCollectionMethod(builder.ToString(), reader);
                     }
 
-                    else if (c == ' ' || c == ' ')
+                    else if (c == ' ')
                     {
                         reader.Read();
                     }

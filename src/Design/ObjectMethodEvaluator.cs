@@ -24,7 +24,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
             public static readonly Parentheses Right = new Parentheses();
         }
 
-        internal class BitwiseOperation : Symbol
+        internal class LogicalOperation : Symbol
         {
             public string Name { get; private set; }
 
@@ -32,13 +32,13 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
 
             public int Precedence { get; private set; }
 
-            private BitwiseOperation(int precedence, string name)
+            private LogicalOperation(int precedence, string name)
             {
                 Name = name;
                 Precedence = precedence;
             }
 
-            private BitwiseOperation(int precedence, Func<Expression, Expression, Expression> operation, string name) : this(precedence, name)
+            private LogicalOperation(int precedence, Func<Expression, Expression, Expression> operation, string name) : this(precedence, name)
             {
                 this.operation = operation;
                 NumberOfOperands = 2;
@@ -48,11 +48,11 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
             /// AND binds tighter than OR (2 against 1), so "#a() || #b() &amp;&amp; #c()" groups as
             /// a || (b &amp;&amp; c).
             /// </summary>
-            public static readonly BitwiseOperation LogicalAnd = new BitwiseOperation(2, Expression.AndAlso, nameof(LogicalAnd));
-            public static readonly BitwiseOperation LogicalOr = new BitwiseOperation(1, Expression.OrElse, nameof(LogicalOr));
+            public static readonly LogicalOperation LogicalAnd = new LogicalOperation(2, Expression.AndAlso, nameof(LogicalAnd));
+            public static readonly LogicalOperation LogicalOr = new LogicalOperation(1, Expression.OrElse, nameof(LogicalOr));
 
-            static readonly Dictionary<string, BitwiseOperation> Operations =
-                new Dictionary<string, BitwiseOperation>
+            static readonly Dictionary<string, LogicalOperation> Operations =
+                new Dictionary<string, LogicalOperation>
                 {
                     {"&&", LogicalAnd},
                     {"||", LogicalOr}
@@ -62,9 +62,9 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
             /// Only "&amp;&amp;" and "||" convert; any other text, such as "&amp;" or "&amp;|",
             /// throws InvalidCastException.
             /// </summary>
-            public static explicit operator BitwiseOperation(string @operator)
+            public static explicit operator LogicalOperation(string @operator)
             {
-                if (Operations.TryGetValue(@operator, out BitwiseOperation operation))
+                if (Operations.TryGetValue(@operator, out LogicalOperation operation))
                 {
                     return operation;
                 }
@@ -168,13 +168,13 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                             if (c == '(' || c == '#') break;
                             // Spaces between the operator and the next term are skipped; any
                             // character other than '(' or '#' throws ArgumentException.
-                            if (c == ' ' || c == ' ') { stringReader.Read(); continue; }
+                            if (c == ' ') { stringReader.Read(); continue; }
 
                             throw new ArgumentException();
                         }
-                        if (BitwiseOperation.IsDefined(sb.ToString()))
+                        if (LogicalOperation.IsDefined(sb.ToString()))
                         {
-                            var currentOperation = (BitwiseOperation)sb.ToString();
+                            var currentOperation = (LogicalOperation)sb.ToString();
 
                             // Reduces waiting operators of equal or higher precedence first, so
                             // equal operators group from the left: "a && b && c" becomes (a && b)
@@ -182,7 +182,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                             EvaluateWhile(() =>
                                 operatorStack.Count > 0 &&
                                 operatorStack.Peek() != Parentheses.Left &&
-                                currentOperation.Precedence <= ((BitwiseOperation)operatorStack.Peek()).Precedence);
+                                currentOperation.Precedence <= ((LogicalOperation)operatorStack.Peek()).Precedence);
 
                             operatorStack.Push(currentOperation);
                             continue;
@@ -215,7 +215,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
                 }
 
                 // Any '(' left unclosed is still on the stack here and fails the cast to
-                // BitwiseOperation in EvaluateWhile.
+                // LogicalOperation in EvaluateWhile.
                 EvaluateWhile(() => operatorStack.Count > 0);
 
                 // An empty expression stack throws InvalidOperationException; terms with no
@@ -237,7 +237,7 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
             {
                 // Operands pop in reverse order so values[0] is the left operand; Apply only uses
                 // values[0] and values[1], which matches the two-operand operators.
-                var operation = (BitwiseOperation)operatorStack.Pop();
+                var operation = (LogicalOperation)operatorStack.Pop();
                 var values = new Expression[operation.NumberOfOperands];
 
                 for (var i = operation.NumberOfOperands - 1; i >= 0; i--)
