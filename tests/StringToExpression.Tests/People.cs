@@ -32,7 +32,7 @@ namespace StringToExpression.Tests
     }
 
     /// <summary>
-    /// The four people of the jobs list: 1 Ann 30 A Oslo [5] Parent=2, 2 Bob 20 B Rome [50, 7],
+    /// The four people the tests query: 1 Ann 30 A Oslo [5] Parent=2, 2 Bob 20 B Rome [50, 7],
     /// 3 Cid 40 A Oslo [], 4 Ann 25 B Rome [1].
     /// </summary>
     static class People
@@ -54,7 +54,7 @@ namespace StringToExpression.Tests
         }
 
         /// <summary>
-        /// Renders a result as the jobs list writes it: a sequence as its items joined by ", ",
+        /// Renders a result as the tests expect it: a sequence as its items joined by ", ",
         /// a group as "Key:[items]", anything else by ToString.
         /// </summary>
         public static string Render(object result)

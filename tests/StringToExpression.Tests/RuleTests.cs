@@ -36,7 +36,7 @@ namespace StringToExpression.Tests
     }
 
     /// <summary>
-    /// The rules the jobs rest on: the comparisons and their operators, member paths, member
+    /// The rules the queries rest on: the comparisons and their operators, member paths, member
     /// types, the anchors of a chain, and the mistakes that must fail with an exception.
     /// </summary>
     public class RuleTests

@@ -8,10 +8,10 @@ using Xunit;
 namespace StringToExpression.Tests
 {
     /// <summary>
-    /// One test a job of the jobs list, called as a user of the library calls it, with the tests
-    /// of the faults mended in that job beside it.
+    /// One test for each extension method and for the chain evaluator, called as a user of the
+    /// library calls it, with the tests of its faults beside it.
     /// </summary>
-    public class JobTests
+    public class UsageTests
     {
         [Theory]
         [InlineData("#eq(Name,Ann) && #gt(Age,26) || #eq(Name,Cid)", "Ann1, Cid3")]
