@@ -15,7 +15,6 @@ namespace com.galnotia.sw.core.net.http.StringToExpression.Design
         readonly Expression expression;
         readonly string query;
         readonly Queue<CollectionMethod> collectionQueue = new Queue<CollectionMethod>();
-        readonly Stack<IQueryable> queryableStack = new Stack<IQueryable>();
         readonly Stack<Expression> expressionStack = new Stack<Expression>();
         /// <summary>
         /// expression.Type must have exactly one generic argument, as IQueryable&lt;T&gt; does, or
